@@ -42,14 +42,14 @@ namespace TCPSPConsole
                 // Any missing key, value that fails to convert, or unknown enum name lands here,
                 // and no SerialProxy is created.
                 System.Console.WriteLine("Unable to Load Settings: " + oExept.Message);
+                return;
             }
 
             // Now we have to spin-lock so the Proxy can keep on working. Otherwise .Net runtime will clean up all the associated internal threads lose all the listenners.
             while ( true )
             {
                 // Sleep only parks the main thread; the loop never exits, so the process stays
-                // alive until killed. The loop also runs when settings failed to load, leaving a
-                // process with no bridge.
+                // alive until killed.
                 System.Threading.Thread.Sleep(1000000);
             }
 

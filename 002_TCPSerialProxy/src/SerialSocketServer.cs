@@ -75,8 +75,11 @@ namespace TCPSerialProxy
             Console.WriteLine("Client Connected - Starting DataSession with " + workerSocket.RemoteEndPoint.ToString());
             
 
-            comService.OpenPort(new SendDataCaller(SendDataMethod), workerSocket);
-            
+            if (!comService.OpenPort(new SendDataCaller(SendDataMethod), workerSocket))
+            {
+                EndDataSession(workerSocket);
+                return;
+            }
 
             SocketBeginReceive(workerSocket);
         }
