@@ -1,5 +1,6 @@
 using System.IO.Ports;
 using System.Net.Sockets;
+using System.Threading;
 using TCPSerialProxy.Utils;
 using Xunit;
 
@@ -47,14 +48,17 @@ namespace TCPSerialProxy.Tests
             using Device device = new Device();
             int port = StartBridge(device.portName);
             using Socket first = Net.Connect(port);
+            Net.Connect(port).Reset();
             using Socket second = Net.Connect(port);
             Assert.Equal(OneClientOnly, second.Read());
             first.Send("still here");
             Assert.Equal("still here", device.Read(10));
         }
 
-        [Fact]
-        public void NextClientStartsANewSessionAfterTheFirstLeaves()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void NextClientStartsANewSessionAfterTheFirstLeaves(bool resets)
         {
             using Device device = new Device();
             int port = StartBridge(device.portName);
@@ -62,8 +66,17 @@ namespace TCPSerialProxy.Tests
             {
                 first.Send("a");
                 device.Read(1);
-                first.Shutdown(SocketShutdown.Send);
-                Assert.Equal("", first.Read());
+                if (resets)
+                {
+                    Thread.Sleep(200); // the server waits for the next byte by then
+                    first.Reset();
+                    Thread.Sleep(500);
+                }
+                else
+                {
+                    first.Shutdown(SocketShutdown.Send);
+                    Assert.Equal("", first.Read());
+                }
             }
             using Socket next = Net.Connect(port);
             next.Send("b");

@@ -74,6 +74,13 @@ namespace TCPSerialProxy.Tests
             client.Send(Encoding.ASCII.GetBytes(text));
         }
 
+        // Ends the connection with a reset in place of an ordinary close.
+        public static void Reset(this Socket client)
+        {
+            client.LingerState = new LingerOption(true, 0);
+            client.Close();
+        }
+
         // Reads count bytes, or up to the end of the stream when count is 0.
         public static string Read(this Socket client, int count = 0)
         {

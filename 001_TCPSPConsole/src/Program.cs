@@ -39,8 +39,8 @@ namespace TCPSPConsole
             }
             catch (System.Exception oExept)
             {
-                // Any missing key, value that fails to convert, or unknown enum name lands here,
-                // and no SerialProxy is created.
+                // Any missing key, value that fails to convert, unknown enum name or TCP port that
+                // cannot be bound lands here, and no SerialProxy is created.
                 System.Console.WriteLine("Unable to Load Settings: " + oExept.Message);
                 return;
             }

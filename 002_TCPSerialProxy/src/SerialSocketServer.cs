@@ -44,17 +44,25 @@ namespace TCPSerialProxy
             }
             catch(SocketException error){
                 Console.WriteLine(error.Message);
+                throw;
             }
         }
 
         public void OnClientConnect(IAsyncResult asyn)
         {
-            if (!comService.InSession)
-            {        
-                StartDataSession(listenerSocket.EndAccept(asyn));
-            } else
+            try
             {
-                RejectClient(listenerSocket.EndAccept(asyn));
+                if (!comService.InSession)
+                {        
+                    StartDataSession(listenerSocket.EndAccept(asyn));
+                } else
+                {
+                    RejectClient(listenerSocket.EndAccept(asyn));
+                }
+            }
+            catch (SocketException error)
+            {
+                Debugger.Log(0, "1", "Socket Exception: " + error.Message);
             }
 
             listenerSocket.BeginAccept(OnClientConnect, null);
@@ -67,6 +75,7 @@ namespace TCPSerialProxy
                 + socketToReject.RemoteEndPoint.ToString() + "\n");
             socketToReject.Send(asciiEncoding.GetBytes("ERROR: Sorry, this server only allows one client to be connected at once. Exiting..."));
             socketToReject.Disconnect(true);
+            socketToReject.Close();
 
         }
 
@@ -117,7 +126,7 @@ namespace TCPSerialProxy
 
                 SocketBeginReceive(socketPacket.currentWorker);
             }
-            catch(ArgumentException)
+            catch(Exception)
             {
                 EndDataSession(socketPacket.currentWorker);
             }
@@ -134,6 +143,7 @@ namespace TCPSerialProxy
         {
             comService.ClosePort();
             workerSocket.Disconnect(true);
+            workerSocket.Close();
             Console.WriteLine("Session Ended");
             return;
         }
