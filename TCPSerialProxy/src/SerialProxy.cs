@@ -16,14 +16,12 @@ namespace TCPSerialProxy
 
         SerialSocketServer StartServer(COMService _comService, SocketConfig socketConf)
         {
-            SerialSocketServer server = new SerialSocketServer(socketConf, _comService);
-            return server;
+            return new SerialSocketServer(socketConf, _comService);
         }
 
         COMService InitialiseCOMService(SerialConfig serialConf)
         {
-            COMService _comService = new COMService(serialConf);
-            return _comService;
+            return new COMService(serialConf);
         }
 
     }
