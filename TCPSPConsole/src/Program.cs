@@ -37,11 +37,11 @@ namespace TCPSPConsole
                 // that keeps the process, and with it the bridge, running.
                 TCPSerialProxy.SerialProxy serialProxy = new TCPSerialProxy.SerialProxy(serialConfig, socketConfig);
             }
-            catch (System.Exception oExept)
+            catch (System.Exception error)
             {
                 // Any missing key, value that fails to convert, unknown enum name or TCP port that
                 // cannot be bound lands here, and no SerialProxy is created.
-                System.Console.WriteLine("Unable to Load Settings: " + oExept.Message);
+                System.Console.WriteLine("Unable to Load Settings: " + error.Message);
                 return;
             }
 
